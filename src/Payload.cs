@@ -63,17 +63,17 @@ sealed class Payload
 			using var reader = new BinaryReader(stream, Encoding.UTF8);
 			stream.Seek(-TrailerSize, SeekOrigin.End);
 			long indexOffset = reader.ReadInt64();
-			int indexLength = reader.ReadInt32();
-			string magic = Encoding.ASCII.GetString(reader.ReadBytes(8));
+			int entryCount = reader.ReadInt32();
+			string magic = Encoding.ASCII.GetString(reader.ReadBytes(Magic.Length));
 			// An offset outside the file or a count outside 1 to 99 means no payload, not an
 			// error.
-			if (magic != Magic || indexOffset <= 0 || indexOffset >= stream.Length || indexLength <= 0 || indexLength >= 100)
+			if (magic != Magic || indexOffset <= 0 || indexOffset >= stream.Length || entryCount <= 0 || entryCount >= 100)
 				return new Payload(self, entries);
 
 			stream.Seek(indexOffset, SeekOrigin.Begin);
 			// Each record is a length-prefixed name, the data offset, the length and the hex
 			// SHA-256, in that order. A truncated index throws, and the list is emptied.
-			for (int i = 0; i < indexLength; i++)
+			for (int i = 0; i < entryCount; i++)
 				entries.Add(new Entry(reader.ReadString(), reader.ReadInt64(), reader.ReadInt64(), reader.ReadString()));
 		}
 		catch (Exception) { entries.Clear(); }
@@ -105,7 +105,7 @@ sealed class Payload
 		sha.TransformFinalBlock(Array.Empty<byte>(), 0, 0);
 
 		// Upper-case hex without dashes, compared with the index value ignoring case.
-		var hash = BitConverter.ToString(sha.Hash!).Replace("-", "");
+		var hash = BitConverter.ToString(sha.Hash).Replace("-", "");
 		if (!string.Equals(hash, entry.Sha256, StringComparison.OrdinalIgnoreCase))
 		{
 			// The output is closed first, since its FileShare.None handle would block the delete.
