@@ -172,7 +172,7 @@ static class Installer
 		// The MCP program is unpacked only when it is both chosen and packed, and the uninstaller
 		// whenever it is packed.
 		if (choice.Claude && payload.Find(McpExe) is { } mcp) wanted.Add(mcp);
-		if (payload.Find(UninstallExe) is { } u) wanted.Add(u);
+		if (payload.Find(UninstallExe) is { } uninstaller) wanted.Add(uninstaller);
 
 		// Copying fills the first 90% of progress by bytes: with 40 MB wanted, 10 MB copied
 		// reports 10/40 × 0.9 = 0.225.
@@ -210,9 +210,9 @@ static class Installer
 		// The Start menu shortcut is always created again, and the desktop one is created or
 		// removed to match the choice.
 		report(0.93, "Creating shortcuts…");
-		var target_ = Path.Combine(folder, AppExe);
-		Shortcut.Create(StartMenuShortcut, target_, folder, Description);
-		if (choice.DesktopShortcut) Shortcut.Create(DesktopShortcut, target_, folder, Description);
+		var appPath = Path.Combine(folder, AppExe);
+		Shortcut.Create(StartMenuShortcut, appPath, folder, Description);
+		if (choice.DesktopShortcut) Shortcut.Create(DesktopShortcut, appPath, folder, Description);
 		else Delete(DesktopShortcut);
 
 		report(0.97, "Adding it to Settings › Apps…");
@@ -229,7 +229,7 @@ static class Installer
 
 		// CreateSubKey opens the key when it already exists, so a reinstall overwrites its values
 		// in place.
-		using var key = Registry.CurrentUser.CreateSubKey(UninstallKey)!;
+		using var key = Registry.CurrentUser.CreateSubKey(UninstallKey);
 		key.SetValue("DisplayName", AppName);
 		key.SetValue("DisplayVersion", Version);
 		key.SetValue("Publisher", "TorraTra");
